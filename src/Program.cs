@@ -144,17 +144,17 @@ namespace rest
             }
             txt.AppendLine("}");
 
-            if (!Directory.Exists("rest\\"))
+            if (!Directory.Exists("rest/"))
             {
-                Directory.CreateDirectory("rest\\");
+                Directory.CreateDirectory("rest/");
             }
 
             // Any earlier file for the same database is replaced on each run.
-            if (File.Exists("rest\\" + dbname + ".cshtml"))
+            if (File.Exists("rest/" + dbname + ".cshtml"))
             {
-                File.Delete("rest\\" + dbname + ".cshtml");
+                File.Delete("rest/" + dbname + ".cshtml");
             }
-            File.WriteAllText("rest\\" + dbname + ".cshtml", txt.ToString(), Encoding.UTF8);
+            File.WriteAllText("rest/" + dbname + ".cshtml", txt.ToString(), Encoding.UTF8);
         }
     }
 }
