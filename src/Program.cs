@@ -21,11 +21,11 @@ namespace rest
             {
                 if (line.StartsWith("-d"))
                 {
-                    db = line.Replace("-d", "");
+                    db = line.Substring(2);
                 }
                 if (line.StartsWith("-c"))
                 {
-                    conn = line.Replace("-c", "");
+                    conn = line.Substring(2);
                 }
             }
             // db starts as "mssql", so only a bare "-d" empties it; conn has no default and must
@@ -52,8 +52,7 @@ namespace rest
         static void mssql(string connstring)
         {
             string dbname = "datbaase";
-            // One row per primary-key column per user table, so a table with a composite key
-            // appears once for each key column and gets one generated class per row.
+            // One row per primary-key column per user table; rest() writes one class per table.
             string sql = @"SELECT t.name,c.name kname FROM sys.objects T INNER JOIN sys.objects P 
                     ON t.object_id=p.parent_object_id AND t.type='U' AND p.type='PK'
                     INNER JOIN sys.SysColumns C ON c.id=t.object_id 
@@ -115,6 +114,12 @@ namespace rest
             txt.AppendLine("}");
             foreach (DataRow row in tables.Rows)
             {
+                // A table's first row writes its class, with all key columns.
+                var keys = tables.Select().Where(r => r["name"].Equals(row["name"]));
+                if (keys.First() != row)
+                {
+                    continue;
+                }
                 //类名
                 var name = row["name"].ToString().ToLower();
 
@@ -138,7 +143,7 @@ namespace rest
                 }
                 txt.AppendLine("[AllowAnonymous]");
                 txt.AppendLine($"public dynamic put(string data){{");
-                txt.AppendLine($"     return new mssql(\"{conn}\").put(\"{row["name"]}\",\"{row["kname"]}\",data);");
+                txt.AppendLine($"     return new mssql(\"{conn}\").put(\"{row["name"]}\",\"{string.Join(",", keys.Select(r => r["kname"]))}\",data);");
                 txt.AppendLine("     }");
                 txt.AppendLine("}");
             }

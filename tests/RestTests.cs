@@ -17,7 +17,7 @@ namespace tests
         {
             string server = "connectionString=\"Data Source=127.0.0.1,1433;User ID=sa;Password=sa;Initial Catalog=";
             File.WriteAllText(Path.Combine(dir, "web.config"), "<configuration><connectionStrings>" +
-                $"<add name=\"shop\" {server}shop\" /><add name=\"none\" {server}none\" /></connectionStrings></configuration>");
+                $"<add name=\"shop\" {server}shop\" /><add name=\"no-conn\" {server}none\" /></connectionStrings></configuration>");
             ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "rest.dll") + " " + args);
             start.WorkingDirectory = dir;
             start.RedirectStandardOutput = true;
@@ -28,15 +28,14 @@ namespace tests
         }
 
         [Fact]
-        public void WritesAClassPerTableAndKeyColumn()
+        public void WritesAClassPerTable()
         {
             run("-dmssql -cshop");
             string text = File.ReadAllText(Path.Combine(dir, "rest", "shop.cshtml"));
-            Assert.Equal(new[] { "customer", "order_line", "order_line" },
+            Assert.Equal(new[] { "customer", "order_line" },
                 Regex.Matches(text, @"public class (\w+)").Select(m => m.Groups[1].Value).OrderBy(n => n));
             Assert.Contains("new mssql(\"shop\").post(\"Tb_Customer\",data)", text);
-            Assert.Contains(".put(\"order_line\",\"order_id\",data)", text);
-            Assert.Contains(".put(\"order_line\",\"line\",data)", text);
+            Assert.Contains(".put(\"order_line\",\"order_id,line\",data)", text);
         }
 
         [Fact]
@@ -58,7 +57,7 @@ namespace tests
         [Fact]
         public void PrintsErrorWhenConnectionFails()
         {
-            Assert.Contains("error", run("-dmssql -cnone"));
+            Assert.Contains("error", run("-dmssql -cno-conn"));
             Assert.False(Directory.Exists(Path.Combine(dir, "rest")));
         }
     }
