@@ -17,15 +17,15 @@ namespace rest
             // Each argument is matched by prefix, so "-dmssql" sets db to "mssql" and "-cdefault"
             // sets conn to "default"; a later argument with the same prefix overwrites an earlier
             // one.
-            foreach (var line in args)
+            foreach (var arg in args)
             {
-                if (line.StartsWith("-d"))
+                if (arg.StartsWith("-d"))
                 {
-                    db = line.Substring(2);
+                    db = arg.Substring(2);
                 }
-                if (line.StartsWith("-c"))
+                if (arg.StartsWith("-c"))
                 {
-                    conn = line.Substring(2);
+                    conn = arg.Substring(2);
                 }
             }
             // db starts as "mssql", so only a bare "-d" empties it; conn has no default and must
