@@ -51,7 +51,7 @@ namespace rest
 
         static void mssql(string connstring)
         {
-            string dbname = "datbaase";
+            string dbname = "database";
             // One row per primary-key column per user table; rest() writes one class per table.
             string sql = @"SELECT t.name,c.name kname FROM sys.objects T INNER JOIN sys.objects P 
                     ON t.object_id=p.parent_object_id AND t.type='U' AND p.type='PK'
